@@ -62,7 +62,7 @@ public static class PeExports
             if (rva == 0) continue;
             // An address inside the export directory itself holds a forwarder string, not code.
             string forwarder = rva - (uint)dir.RelativeVirtualAddress < (uint)dir.Size ? ReadString(pe, rva) : "";
-            int ordinal = unchecked(ordinalBase + (int)i);
+            int ordinal = ordinalBase + (int)i;
             foreach (string name in names.TryGetValue(i, out var list) ? list : [""])
                 rows.Add(new ExportRow { Ordinal = ordinal, Rva = rva, Name = name, Forwarder = forwarder });
         }
