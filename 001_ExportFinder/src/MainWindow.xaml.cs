@@ -69,9 +69,9 @@ public partial class MainWindow : Window
     /// <summary>Loads the folder and fills the left list with every DLL found in it.</summary>
     private void LoadFolder(string path)
     {
-        // Strips a trailing quote left by pasting a quoted path; a blank path leaves the current
+        // Strips the quotes left by pasting a quoted path; a blank path leaves the current
         // listing untouched.
-        path = (path ?? "").Trim().TrimEnd('"');
+        path = (path ?? "").Trim().Trim('"');
         if (path.Length == 0) return;
         _folder = path;
         PathBox.Text = path;
