@@ -341,7 +341,7 @@ public partial class MainWindow : Window
     // ---------------------------------------------------------------- actions
 
     private List<ExportRow> ShownRows()
-        => ExportGrid.ItemsSource as System.Collections.Generic.IEnumerable<ExportRow> is { } s ? s.ToList() : new List<ExportRow>();
+        => ExportGrid.ItemsSource is IEnumerable<ExportRow> s ? s.ToList() : new List<ExportRow>();
 
     private string BuildText(IReadOnlyList<ExportRow> rows)
     {
