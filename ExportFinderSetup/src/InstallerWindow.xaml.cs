@@ -97,7 +97,7 @@ public partial class InstallerWindow : Window
         // Appends the app folder unless the user already picked a folder with that name, so
         // choosing a parent does not spill files into it.
         if (!string.Equals(Path.GetFileName(chosen.TrimEnd(Path.DirectorySeparatorChar)),
-                "ExportFinder", StringComparison.OrdinalIgnoreCase))
+                Setup.AppName, StringComparison.OrdinalIgnoreCase))
             chosen = Path.Combine(chosen, Setup.AppName);
         PathBox.Text = chosen;
     }
